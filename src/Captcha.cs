@@ -10,7 +10,7 @@ using SpeechLib;
 
 namespace FenviTec.Common.UI.Security
 {
-    public class Captcha
+    public class Captcha : IDisposable
     {
         /// <summary>
         /// Passed to SpVoice.Rate, where negative values slow the speech.

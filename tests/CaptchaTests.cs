@@ -84,5 +84,17 @@ namespace FenviTec.Common.UI.Security.Tests
             new Captcha("aB3", 0, 0, 0, filename, true).ReadText(0);
             File.Delete(filename);
         }
+
+        [Fact]
+        public void DisposeReleasesTheImage()
+        {
+            Bitmap image;
+            using (Captcha captcha = new Captcha("aB3"))
+            {
+                image = captcha.Image;
+            }
+
+            Assert.Throws<ArgumentException>(() => image.Width);
+        }
     }
 }
