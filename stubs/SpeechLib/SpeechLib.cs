@@ -75,6 +75,7 @@ namespace SpeechLib
         internal void WriteWave(Stream wave)
         {
             BinaryReader reader = new BinaryReader(wave);
+            // skip "RIFF", its size and "WAVE"
             reader.ReadBytes(12);
             while (true)
             {
@@ -94,10 +95,7 @@ namespace SpeechLib
 
 
             // espeak-ng streams, so the data chunk's size is not known: it runs to the end
-            long position = this._data.Position;
-            this._data.Seek(0, SeekOrigin.End);
             wave.CopyTo(this._data);
-            this._data.Position = position;
         }
     }
 
