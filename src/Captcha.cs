@@ -281,7 +281,7 @@ namespace FenviTec.Common.UI.Security
 
 
                 // generate the sound filename
-                this.SoundFilename = soundFileName ?? Path.ChangeExtension(Path.GetTempFileName(), "wav");
+                this.SoundFilename = soundFileName ?? Path.Combine(Path.GetTempPath(), Path.ChangeExtension(Path.GetRandomFileName(), "wav"));
 
 
                 // generate the sound stream
@@ -387,11 +387,12 @@ namespace FenviTec.Common.UI.Security
             // check for installed font
             try
             {
-                // Building a Font here only tests whether the family can be resolved. If that
-                // throws, the generic serif family is used instead.
+                // Building a Font here only tests whether the family can be resolved. A family that
+                // is not installed is silently replaced by another, so the generic serif family is
+                // used instead when the names differ, as it is when this throws.
                 using (Font font = new Font(family, 12))
                 {
-                    this._family = font.FontFamily;
+                    this._family = string.Equals(font.Name, family, StringComparison.OrdinalIgnoreCase) ? font.FontFamily : FontFamily.GenericSerif;
                 }
             }
             catch (Exception)
@@ -451,12 +452,13 @@ namespace FenviTec.Common.UI.Security
             // 60 for the default image.
             float fontSize = rect.Height + 1;
 
-            Font font;
+            Font font = null;
             do
             {
                 // Shrinks one point at a time until the text width is within Width *
                 // _relativeFontSize, for example 240 px for the default 200 px image.
                 fontSize--;
+                font?.Dispose();
                 font = new Font(this._family, fontSize, FontStyle.Bold);
                 size = g.MeasureString(this.Text, font);
             }
@@ -491,6 +493,7 @@ namespace FenviTec.Common.UI.Security
 
 
             // add colour
+            hBrush.Dispose();
             hBrush = new HatchBrush(
                 HatchStyle.LargeConfetti, 
                 Color.FromArgb(this._alpha, this._red, this._green, this._blue), 
@@ -517,6 +520,9 @@ namespace FenviTec.Common.UI.Security
             // cleanup
             font.Dispose();
             hBrush.Dispose();
+            matrix.Dispose();
+            path.Dispose();
+            format.Dispose();
             g.Dispose();
 
 

@@ -131,6 +131,15 @@ namespace FenviTec.Common.UI.Security
             string ans;
 
 
+            // Each enabled kind needs a character of its own, and a seed with no kind enabled can
+            // hold no character at all, so no draw could ever suit such a request.
+            int kinds = (useLetters ? 1 : 0) + (useDigits ? 1 : 0) + (useSymbols ? 1 : 0) + (usePunctuation ? 1 : 0);
+            if (kinds == 0 || length < kinds)
+            {
+                throw new ArgumentException("The seed is too short to hold a character of each enabled kind, or no kind is enabled.", "length");
+            }
+
+
             do
             {
                 // Each attempt is a fresh draw of the full length, so the result is never a
@@ -282,6 +291,7 @@ namespace FenviTec.Common.UI.Security
             // Substring below stays in range. For example, 8 bytes give 12 characters and the
             // first 8 are kept, which drops the trailing '=' padding.
             generator.GetBytes(b);
+            generator.Dispose();
 
             // return base64 encoding of the bytes
             return Convert.ToBase64String(b).Substring(0, length);

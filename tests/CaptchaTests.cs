@@ -71,6 +71,7 @@ namespace FenviTec.Common.UI.Security.Tests
             Assert.Equal(file.Skip(44), (byte[])data);
 
             Assert.EndsWith(".wav", normal.SoundFilename);
+            Assert.False(File.Exists(Path.ChangeExtension(normal.SoundFilename, "tmp")));
             Assert.InRange(new FileInfo(normal.SoundFilename).Length, 1000, file.Length - 1);
             File.Delete(slow.SoundFilename);
             File.Delete(normal.SoundFilename);

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 
 using Xunit;
@@ -18,6 +19,10 @@ namespace FenviTec.Common.UI.Security.Tests
             Assert.Equal(12, seed.Length);
             Assert.Contains('+', seed);
             Assert.Contains('/', seed);
+
+            Assert.Equal(2, Seed.GetSeed(2).Length);
+            Assert.Throws<ArgumentException>(() => Seed.GetSeed(1));
+            Assert.Throws<ArgumentException>(() => Seed.GetSeed(8, false, false, false, false));
         }
 
         [Theory]
