@@ -507,7 +507,7 @@ namespace FenviTec.Common.UI.Security
             int n = Math.Max(rect.Width, rect.Height);
             // The number of spots scales with area: 200*60/30 = 400 spots. Each spot is up to n/50
             // - 1 pixels wide and high, so Next(4) gives 0 to 3 px for a 200 px side.
-            for (int i = 0; i < (int)(rect.Width * rect.Height / 30); i++)
+            for (int i = 0; i < rect.Width * rect.Height / 30; i++)
             {
                 int x = this._random.Next(rect.Width);
                 int y = this._random.Next(rect.Height);
