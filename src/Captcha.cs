@@ -558,7 +558,7 @@ namespace FenviTec.Common.UI.Security
 
             // close the stream
             sound.AudioOutputStream = null;
-            ((ISpeechMemoryStream)dataStream).Seek(0, SpeechStreamSeekPositionType.SSSPTRelativeToStart);
+            dataStream.Seek(0, SpeechStreamSeekPositionType.SSSPTRelativeToStart);
 
 
             // output the audio object
@@ -604,7 +604,7 @@ namespace FenviTec.Common.UI.Security
 
 
             // reset the sound stream
-            ((ISpeechMemoryStream)this.SpSoundStream).Seek(0, SpeechStreamSeekPositionType.SSSPTRelativeToStart);
+            this.SpSoundStream.Seek(0, SpeechStreamSeekPositionType.SSSPTRelativeToStart);
         }
 
         #endregion

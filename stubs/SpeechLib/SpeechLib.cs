@@ -37,16 +37,10 @@ namespace SpeechLib
     }
 
 
-    public interface ISpeechMemoryStream
-    {
-        object Seek(object position, SpeechStreamSeekPositionType origin);
-    }
-
-
     /// <summary>
     /// Audio samples held in memory, in the stream's Format.
     /// </summary>
-    public class SpMemoryStream : ISpeechMemoryStream
+    public class SpMemoryStream
     {
         private readonly MemoryStream _data = new MemoryStream();
 
